@@ -134,7 +134,7 @@ namespace BraraTra
             try
             {
                 string dll = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
-                dll = dll.Substring(8).Replace("/", @"\");
+                dll = new Uri(dll).LocalPath.Replace("/", @"\");
                 dll = dll.Substring(0, dll.LastIndexOf(@"\"));
                 if (File.Exists(dll + @"\log.txt"))
                 {
@@ -162,7 +162,7 @@ namespace BraraTra
             string result = "OK";
 
             string crmcreator = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
-            crmcreator = crmcreator.Substring(8).Replace("/", @"\");
+            crmcreator = new Uri(crmcreator).LocalPath.Replace("/", @"\");
             crmcreator = crmcreator.Substring(0, crmcreator.LastIndexOf(@"\")) + "\\CRMAnnotationCreator.dll";
             if (!File.Exists(crmcreator))
                 return "Cannot find CRMAnnotationCreator.dll";
@@ -384,7 +384,7 @@ namespace BraraTra
                     scanTarget = scanTarget + "365";
             }
 
-            string addr = WindowsIdentity.GetCurrent(false).Name;
+            string addr = WindowsIdentity.GetCurrent().Name;
             WriteToLog("ScanToSharePoint Start. Type: " + type + "; site: " + siteURL + "; folder: " + folderURL);
             WriteToLog("Caller: " + Assembly.GetCallingAssembly().FullName);
             WriteToLog("Account: " + addr);
