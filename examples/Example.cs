@@ -15,7 +15,7 @@ static class Example
         var pairs = args.Skip(parameters.Length).Select(a => a.Split(new[] { '=' }, 2)).ToArray();
         var data = new NameValueCollection();
         foreach (var pair in pairs)
-            data.Add(pair[0], pair[1]);
+            data.Add(pair[0], pair.Last());
         Console.WriteLine(method.Invoke(scan, parameters.Select((p, i) => p.ParameterType == typeof(string) ? args[i + 1]
             : p.ParameterType == typeof(bool) ? bool.Parse(args[i + 1])
             : p.ParameterType == typeof(NameValueCollection) ? data : (object)pairs.ToDictionary(a => a[0], a => a[1])).ToArray()));

@@ -7,7 +7,7 @@ namespace LorlevoDocStation
     {
         private Label lblDomain = new Label { Text = "Domain" };
         private TextBox txtDomain = new TextBox(), txtUserName = new TextBox(), txtPassword = new TextBox { UseSystemPasswordChar = true };
-        private CheckBox chkRememberMe = new CheckBox { Text = "Remember me" };
+        private CheckBox chkRememberMe = new CheckBox { Text = "Remember me", AutoSize = true };
 
         public frmCredentials()
         {
