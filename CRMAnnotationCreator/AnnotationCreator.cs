@@ -26,9 +26,10 @@ namespace CRMAnnotationCreator
                     string org = auth.domainRequired ? serverURL2 : Get(wc, serverURL1.TrimEnd('/') + "/api/discovery/v9.0/Instances(UniqueName='" + orgName + "')", "ApiUrl");
                     org = org.TrimEnd('/') + "/api/data/v9.0/";
                     string set = Get(wc, org + "EntityDefinitions(LogicalName='" + entity + "')?$select=EntitySetName", "EntitySetName");
+                    string name = Path.GetFileName(fileName);
                     wc.UploadString(org + "annotations", mJson.Serialize(new Dictionary<string, string>
                     {
-                        { "subject", Path.GetFileName(fileName) }, { "filename", Path.GetFileName(fileName) }, { "mimetype", "application/pdf" },
+                        { "subject", name }, { "filename", name }, { "mimetype", "application/pdf" },
                         { "documentbody", Convert.ToBase64String(File.ReadAllBytes(fileName)) },
                         { "objectid_" + entity + "@odata.bind", "/" + set + "(" + entityID + ")" }
                     }));

@@ -46,12 +46,13 @@ namespace CRMSPSHelper
             try
             {
                 Json context = Context(siteURL, noAuth);
+                string digest = (string)context["FormDigestValue"];
                 result.SiteURL = (string)context["WebFullUrl"];
                 result.RootSiteURL = (string)context["SiteFullUrl"];
                 foreach (ResultDocument doc in documents)
                 {
                     string add = "/_api/web/GetFolderByServerRelativeUrl(" + Quote(folderURL) + ")/Files/add(url=" + Quote(Path.GetFileName(doc.FilePath));
-                    Json file = Call(siteURL + add + ",overwrite=true)", noAuth, (string)context["FormDigestValue"], File.ReadAllBytes(doc.FilePath));
+                    Json file = Call(siteURL + add + ",overwrite=true)", noAuth, digest, File.ReadAllBytes(doc.FilePath));
                     result.ServerRelatedDocURL = (string)file["ServerRelativeUrl"];
                     result.FileCheckedOut = (int)file["CheckOutType"] != 2;
                     result.FilesWasCreated = true;
@@ -64,11 +65,13 @@ namespace CRMSPSHelper
                         __metadata = new { type = "SP.ListItemFormUpdateValue" }, FieldName = p.Name,
                         FieldValue = p.PropType == PropertyType.Url ? p.Value + ", " + (p.URLDescription ?? p.Value) : p.Value
                     }).ToList();
-                    byte[] body = Encoding.UTF8.GetBytes(mJson.Serialize(new { formValues = values, bNewDocumentUpdate = true }));
                     if (values.Count > 0)
-                        foreach (Json field in (object[])((Json)Call(item + "/ValidateUpdateListItem", noAuth, (string)context["FormDigestValue"], body)["ValidateUpdateListItem"])["results"])
+                    {
+                        byte[] body = Encoding.UTF8.GetBytes(mJson.Serialize(new { formValues = values, bNewDocumentUpdate = true }));
+                        foreach (Json field in (object[])((Json)Call(item + "/ValidateUpdateListItem", noAuth, digest, body)["ValidateUpdateListItem"])["results"])
                             if ((bool)field["HasException"])
                                 result.ErrorMessage = (string)field["ErrorMessage"];
+                    }
                     OnProgress?.Invoke(this, documents.IndexOf(doc) + 1, documents.Count);
                 }
                 result.MultipleFiles = documents.Count > 1;

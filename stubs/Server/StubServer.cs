@@ -20,11 +20,11 @@ public class StubServer
         public Json Fields = new Json();
     }
 
-    public readonly Dictionary<string, SPFile> Files = new Dictionary<string, SPFile>();
-    public readonly List<Json> Annotations = new List<Json>();
-    private readonly HttpListener mListener = new HttpListener();
-    private readonly JavaScriptSerializer mJson = new JavaScriptSerializer();
-    private readonly string mBase, mLogin;
+    public Dictionary<string, SPFile> Files = new Dictionary<string, SPFile>();
+    public List<Json> Annotations = new List<Json>();
+    private HttpListener mListener = new HttpListener();
+    private JavaScriptSerializer mJson = new JavaScriptSerializer();
+    private string mBase, mLogin;
 
     public StubServer(string baseURL, string user, string password)
     {
