@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using BraraTra;
 
-// The web page's part: Example <method> <args...> [key=value ...], in the method's own order.
 static class Example
 {
     [STAThread]
@@ -20,6 +19,6 @@ static class Example
             : p.ParameterType == typeof(bool) ? bool.Parse(args[i + 1])
             : p.ParameterType == typeof(NameValueCollection) ? data : (object)pairs.ToDictionary(a => a[0], a => a[1])).ToArray()));
         foreach (var p in typeof(ScanCom).GetProperties())
-            try { Console.WriteLine(p.Name + ": " + p.GetValue(scan)); } catch (Exception) { }
+            try { Console.WriteLine(p.Name + ": " + p.GetValue(scan)); } catch { }
     }
 }

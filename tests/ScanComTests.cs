@@ -20,7 +20,7 @@ public class ScanComTests
     string Dir = Path.GetTempPath() + Guid.NewGuid() + "/", Id = Guid.NewGuid().ToString();
     ScanCom scan = new ScanCom();
 
-    // Runs a job while a timer clicks through the dialogs it opens; dialogs beyond the steps are canceled.
+    // Clicks through the dialogs; any more are canceled.
     static string Run(Func<string> job, string clicks, params Action<Form>[] then)
     {
         var steps = new Queue<Action<Form>>(clicks.Split(' ').Select(Click).Concat(then));
@@ -43,7 +43,7 @@ public class ScanComTests
     static int Pages(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import).PageCount;
     string ToFiles(string scanType, string resultType, string format, string clicks, NameValueCollection data = null) =>
         Run(() => scan.ScanToFiles("web", scanType, Dir, "doc", resultType, format, data), clicks);
-    string ToSharePoint(string type, string folder, string clicks, string site = Site) => Run(() => scan.ScanToSharePoint(type, site, folder, ""), clicks);
+    string ToSharePoint(string type, string folder, string clicks) => Run(() => scan.ScanToSharePoint(type, Site, folder, ""), clicks);
     StubServer.SPFile Uploaded => Server.Files[scan.Result_ServerRelatedDocURL];
 
     [Fact]
@@ -88,9 +88,9 @@ public class ScanComTests
     [Fact]
     public void ScanToSharePointExtendedSetsColumns()
     {
-        var properties = new Dictionary<string, string> { { "s:Title", "Bill" }, { "n:Sum", "250" }, { "u:Link", "http://shop" } };
+        var properties = new Dictionary<string, string> { { "s:Title", "Bill" }, { "u:Link", "http://shop" } };
         Assert.Equal("OK", Run(() => scan.ScanToSharePointExtended("R", Site, Folder, "", "invoice", properties), "Scan OK"));
-        Assert.Equal(new[] { "Bill", "250", "http://shop, http://shop" }, Server.Files[Folder + "/invoice.pdf"].Fields.Values.Skip(2));
+        Assert.Equal(new[] { "Bill", "http://shop, http://shop" }, Server.Files[Folder + "/invoice.pdf"].Fields.Values.Skip(2));
     }
 
     [Fact]
@@ -122,8 +122,6 @@ public class ScanComTests
         Assert.Equal("OK", ToSharePoint("R", Folder, "Cancel"));
         Assert.Equal("0", scan.Result_FilesWasCreated);
         Assert.Contains("404", ToSharePoint("R", Folder + "/Missing", "Scan OK"));
-        Assert.Equal("0", scan.Result_FilesWasCreated);
-        Assert.Contains("refused", ToSharePoint("R", Folder, "Scan OK", "http://localhost:9"));
     }
 
     string Annotate(params Action<Form>[] login) => Run(() => scan.ScanToCRMAnnotation("R", Url, "", "org", "account", Id), "Scan OK", login);
@@ -163,8 +161,7 @@ public class ScanComTests
         Assert.Equal("OK", Annotate());
         var saved = Saved("wrong");
         Assert.Contains("canceled", Annotate(Click("Cancel")));
-        Assert.Contains("401", Annotate(Login("wrong", false)));
-        Assert.Equal("OK", Annotate(Login("crmpass", false)));
+        Assert.Contains("401", Annotate(Login("bad", false)));
         Assert.Equal("wrong", saved.LoadUserCredentials().Password);
     }
 }

@@ -18,7 +18,7 @@ namespace CRMSPSHelper
 
         private JavaScriptSerializer mJson = new JavaScriptSerializer();
 
-        // A GET, or a POST with the digest when one is given ("" before there is one).
+        // A GET, or a POST with the digest ("" before there is one).
         private Json Call(string url, bool noAuth, string digest, byte[] body = null)
         {
             using (WebClient wc = new WebClient { UseDefaultCredentials = !noAuth })

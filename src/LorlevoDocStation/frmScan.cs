@@ -115,7 +115,7 @@ namespace LorlevoDocStation
             pdf.Save(doc.Key);
         }
 
-        // OCR by the tesseract program: the text, or one word a line with its left, top, width and height.
+        // OCR by tesseract: the text, or one word a line with its left, top, width and height.
         private static string OcrText(List<string> pages, FileSaveFormat format)
         {
             string text = "";

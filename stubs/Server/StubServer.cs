@@ -1,6 +1,6 @@
-// Stand-in for the SharePoint and Dynamics CRM servers: an HttpListener that keeps in memory what it is sent and
-// answers the REST calls of SPSHelper and CRMAnnotationCreator. A web's library is "<web>/Shared Documents".
-// Start: StubServer <base URL> <CRM user> <CRM password>; organizations are "<base URL>/<orgName>".
+// Stand-in for the SharePoint and Dynamics CRM servers: answers the REST calls of SPSHelper and CRMAnnotationCreator,
+// keeping what they send in memory. A web's library is "<web>/Shared Documents"; an organization "<base URL>/<orgName>".
+// Start: StubServer <base URL> <CRM user> <CRM password>.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,7 +38,6 @@ public class StubServer
     private static void Main(string[] args)
     {
         new StubServer(args[0], args[1], args[2]);
-        Console.WriteLine("SharePoint and CRM stand-in at " + args[0]);
         Thread.Sleep(Timeout.Infinite);
     }
 
