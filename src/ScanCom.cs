@@ -527,15 +527,16 @@ namespace BraraTra
         }
 
         #region IObjectSafety implimentation
+        private static readonly Guid IID_IDispatch = new Guid("00020400-0000-0000-C000-000000000046");
+        private IObjectSafetyOpts mEnabledOpts;
+
         public IObjectSafetyRetVals GetInterfaceSafetyOptions(ref Guid riid,
                                     out IObjectSafetyOpts supportedOpts,
                                     out IObjectSafetyOpts enabledOpts)
         {
-            supportedOpts = IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_CALLER
-                           | IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_DATA;
-            enabledOpts = IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_CALLER
-                           | IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_DATA;
-            return IObjectSafetyRetVals.S_OK;
+            supportedOpts = IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_CALLER;
+            enabledOpts = mEnabledOpts;
+            return riid == IID_IDispatch ? IObjectSafetyRetVals.S_OK : IObjectSafetyRetVals.E_NOINTERFACE;
         }
 
         public IObjectSafetyRetVals SetInterfaceSafetyOptions(
@@ -543,6 +544,9 @@ namespace BraraTra
                 IObjectSafetyOpts optsMask,
                 IObjectSafetyOpts enabledOpts)
         {
+            if (riid != IID_IDispatch || (optsMask & ~IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_CALLER) != 0)
+                return IObjectSafetyRetVals.E_NOINTERFACE;
+            mEnabledOpts = mEnabledOpts & ~optsMask | enabledOpts & optsMask;
             return IObjectSafetyRetVals.S_OK;
         }
 

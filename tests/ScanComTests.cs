@@ -78,6 +78,9 @@ public class ScanComTests
     [Fact]
     public void ScanToSharePointUploadsOnePdf()
     {
+        Guid dispatch = new Guid("00020400-0000-0000-C000-000000000046"), other = Guid.Empty;
+        var caller = IObjectSafetyOpts.INTERFACESAFE_FOR_UNTRUSTED_CALLER;
+        Assert.Equal("S_OK E_NOINTERFACE", scan.SetInterfaceSafetyOptions(ref dispatch, caller, caller) + " " + scan.SetInterfaceSafetyOptions(ref other, caller, caller));
         Assert.Equal("OK", ToSharePoint("R", Folder, "Scan Scan OK"));
         Assert.Equal(2, Pages(Uploaded.Data));
         Assert.Equal(new[] { "1", "0", "1", Site, Url + "/sites/t", Uploaded.Fields["Id"] + "", ((Json)Uploaded.Fields["ParentList"])["Id"] + "" },
