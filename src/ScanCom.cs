@@ -171,7 +171,7 @@ namespace BraraTra
             {
                 mLastScanResult = new SPSResult();
 
-                frmScan sc = new frmScan();
+                using frmScan sc = new frmScan();
                 bool single = (type == "R");
                 List<ResultDocument> documents = sc.ExternalScan(single, false, true, "CRM", null, null);
 
@@ -195,7 +195,9 @@ namespace BraraTra
                         frmProgress.ShowProgress(0, filesize);
                         Application.DoEvents();
 
-                        result = annCreator.CreateAnnotation(serverURL1, serverURL2, orgName, annDoc.FilePath, entity, new Guid(entityID));
+                        string annResult = annCreator.CreateAnnotation(serverURL1, serverURL2, orgName, annDoc.FilePath, entity, new Guid(entityID));
+                        if (result == "OK")
+                            result = annResult;
 
                         frmProgress.ShowProgress(filesize, filesize);
                         Application.DoEvents();
@@ -274,7 +276,7 @@ namespace BraraTra
 
             try
             {
-                frmScan sc = new frmScan();
+                using frmScan sc = new frmScan();
 
                 FileSaveMode resultTypeEnum;
 
@@ -322,7 +324,7 @@ namespace BraraTra
             {
                 mLastScanResult = new SPSResult();
 
-                frmScan sc = new frmScan();
+                using frmScan sc = new frmScan();
 
                 bool single = (type == "R");
                 List<ResultDocument> documents = sc.ExternalScan(single, false, true, "CRM", null, null);
@@ -395,7 +397,7 @@ namespace BraraTra
             {
                 mLastScanResult = new SPSResult();
 
-                frmScan sc = new frmScan();
+                using frmScan sc = new frmScan();
                 sc.SPData = new SharePointData();
                 sc.SPData.SiteURL = siteURL;
                 sc.SPData.FolderURL = folderURL;
@@ -508,7 +510,7 @@ namespace BraraTra
             try
             {
                 DateTime dtNow = DateTime.Now;
-                string fileName = mLogPath + dtNow.Year.ToString() + dtNow.Month.ToString() + dtNow.Day.ToString() + ".log";
+                string fileName = mLogPath + dtNow.ToString("yyyyMMdd") + ".log";
                 FileStream fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 StreamWriter sw = new StreamWriter(fs);
                 sw.WriteLine(DateTime.Now.ToString() + ":   " + info);
