@@ -153,8 +153,7 @@ namespace BraraTra
 
         public bool CheckIn(string siteURL, string serverRelatedDocURL, bool useFormsAuth)
         {
-            SPSHelper sphelper = new SPSHelper();
-            return sphelper.CheckInItem(siteURL, serverRelatedDocURL, useFormsAuth);
+            return new SPSHelper().CheckInItem(siteURL, serverRelatedDocURL, useFormsAuth);
         }
 
         public string ScanToCRMAnnotation(string type, string serverURL1, string serverURL2, string orgName, string entity, string entityID)
@@ -189,8 +188,7 @@ namespace BraraTra
 
                     foreach (ResultDocument annDoc in documents)
                     {
-                        FileInfo fiI = new FileInfo(annDoc.FilePath);
-                        int filesize = Convert.ToInt32(fiI.Length / 1024);
+                        int filesize = Convert.ToInt32(new FileInfo(annDoc.FilePath).Length / 1024);
 
                         frmProgress.ShowProgress(0, filesize);
                         Application.DoEvents();
