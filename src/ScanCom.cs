@@ -327,7 +327,7 @@ namespace BraraTra
                 bool single = (type == "R");
                 List<ResultDocument> documents = sc.ExternalScan(single, false, true, "CRM", null, null);
 
-                bool noauth = sc.globalSettings.UseFormsAuthentication;
+                bool useFormsAuth = sc.globalSettings.UseFormsAuthentication;
 
                 foreach (ResultDocument doc in documents)
                 {
@@ -348,7 +348,7 @@ namespace BraraTra
                     Application.DoEvents();
                     SPSHelper sph = new SPSHelper();
                     sph.OnProgress += new EventProgress(sph_OnProgress);
-                    sph.UploadToSharePoint(documents, mLastScanResult, siteURL, folderURL, noauth);
+                    sph.UploadToSharePoint(documents, mLastScanResult, siteURL, folderURL, useFormsAuth);
 
                 }
                 finally
@@ -384,10 +384,10 @@ namespace BraraTra
                     scanTarget = scanTarget + "365";
             }
 
-            string addr = WindowsIdentity.GetCurrent().Name;
+            string account = WindowsIdentity.GetCurrent().Name;
             WriteToLog("ScanToSharePoint Start. Type: " + type + "; site: " + siteURL + "; folder: " + folderURL);
             WriteToLog("Caller: " + Assembly.GetCallingAssembly().FullName);
-            WriteToLog("Account: " + addr);
+            WriteToLog("Account: " + account);
 
             string result = "OK";
 
@@ -422,12 +422,12 @@ namespace BraraTra
                         foreach (string propNameWithType in properties.Keys)
                         {
                             string propName = propNameWithType.Substring(2);
-                            string propType1 = propNameWithType.Substring(0, 1);
+                            string propType = propNameWithType.Substring(0, 1);
                             ExternalProperty sp = new ExternalProperty();
                             sp.Destination = PropertyDestination.SharePoint;
                             sp.Name = propName;
                             sp.Value = properties[propNameWithType];
-                            switch (propType1)
+                            switch (propType)
                             {
                                 case "s":
                                     sp.PropType = PropertyType.String;
@@ -450,7 +450,7 @@ namespace BraraTra
                     }
                 }
 
-                bool noauth = sc.globalSettings.UseFormsAuthentication;
+                bool useFormsAuth = sc.globalSettings.UseFormsAuthentication;
 
                 WriteToLog("After scan. Documents count: " + documents.Count.ToString());
 
@@ -464,7 +464,7 @@ namespace BraraTra
                     SPSHelper sph = new SPSHelper();
                     sph.OnProgress += new EventProgress(sph_OnProgress);
                     WriteToLog("Before upload");
-                    sph.UploadToSharePoint(documents, mLastScanResult, siteURL, folderURL, noauth);
+                    sph.UploadToSharePoint(documents, mLastScanResult, siteURL, folderURL, useFormsAuth);
                     WriteToLog("After upload. FileWasCreated: " + mLastScanResult.FilesWasCreated.ToString() + "; Error Message: " + mLastScanResult.ErrorMessage);
                 }
                 finally
@@ -526,7 +526,7 @@ namespace BraraTra
             frmProgress.ShowProgress(progressValue, totalValue);
         }
 
-        #region IObjectSafety implimentation
+        #region IObjectSafety implementation
         private static readonly Guid IID_IDispatch = new Guid("00020400-0000-0000-C000-000000000046");
         private IObjectSafetyOpts mEnabledOpts;
 
