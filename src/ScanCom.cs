@@ -263,7 +263,7 @@ namespace BraraTra
                 creds.Password = frmc.Password;
 
                 if (frmc.RememberMe)
-                    credMan.SaveUserCredentails(creds);
+                    credMan.SaveUserCredentials(creds);
             }
         }
 

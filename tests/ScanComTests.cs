@@ -134,7 +134,7 @@ public class ScanComTests
         File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/ScanCom/CRMData.cred");
         var saved = new UserCredentialsManager("CRMData");
         if (password != null)
-            saved.SaveUserCredentails(new UserCredentials { UserName = "crmuser", Password = password });
+            saved.SaveUserCredentials(new UserCredentials { UserName = "crmuser", Password = password });
         return saved;
     }
 

@@ -65,7 +65,7 @@ namespace eDocDefinitions
             return new UserCredentials { Domain = lines[0], UserName = lines[1], Password = Encoding.UTF8.GetString(pass) };
         }
 
-        public void SaveUserCredentails(UserCredentials c)
+        public void SaveUserCredentials(UserCredentials c)
         {
             byte[] pass = ProtectedData.Protect(Encoding.UTF8.GetBytes(c.Password), null, DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(mFile));
